@@ -1,0 +1,29 @@
+using System.Windows;
+
+namespace GUI_App.UI
+{
+    /// <summary><para>Attached state shared by the details pane and fixed gallery container.</para></summary>
+    public static class DropTargetBehavior
+    {
+        public static readonly DependencyProperty IsDropTargetProperty =
+            DependencyProperty.RegisterAttached(
+                "IsDropTarget", typeof(bool), typeof(DropTargetBehavior), new PropertyMetadata(false));
+
+        public static readonly DependencyProperty ReorderPositionProperty =
+            DependencyProperty.RegisterAttached(
+                "ReorderPosition", typeof(DropReorderPosition), typeof(DropTargetBehavior),
+                new PropertyMetadata(DropReorderPosition.None));
+
+        public static bool GetIsDropTarget(DependencyObject element)
+            => (bool)element.GetValue(IsDropTargetProperty);
+
+        public static void SetIsDropTarget(DependencyObject element, bool value)
+            => element.SetValue(IsDropTargetProperty, value);
+
+        public static DropReorderPosition GetReorderPosition(DependencyObject element)
+            => (DropReorderPosition)element.GetValue(ReorderPositionProperty);
+
+        public static void SetReorderPosition(DependencyObject element, DropReorderPosition value)
+            => element.SetValue(ReorderPositionProperty, value);
+    }
+}
