@@ -46,7 +46,7 @@ namespace GUI_App
 
         public string WindowTitle => $"Pelnetia File Manager - Trial Version";
 
-        public MainWindow() : this(WindowLaunchPlanner.CreateSingleWindowPlan()) { }
+        public MainWindow() : this(WindowLaunchPlanner.CreateSingleWindowPlan(null)) { }
 
         private FileBrowserViewModel _viewModel = new FileBrowserViewModel();
         private readonly NavigationViewModel _navigationViewModel = new NavigationViewModel();

@@ -708,7 +708,7 @@ public partial class MainWindow : Window
         if (item.IsDrive)
             return;
 
-        if (AppSettings.RenameMode == RenameMode.InPlace)
+        if (AppSettings.RenameMode == RenameStyle.Inline)
             BeginInlineRename(item);
         else
             _ = RenameItemAsync(item);

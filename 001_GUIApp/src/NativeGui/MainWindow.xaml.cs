@@ -16,9 +16,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using GUI_App.UI;
 using GUI_App.Core.Models;
-using GUI_App.Core.Search;
-using GUI_App.Core.Operations;
-using GUI_App.Core.Services;
 using GUI_App.Core.Shell;
 
 namespace GUI_App;

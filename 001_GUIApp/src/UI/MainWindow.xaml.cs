@@ -18,15 +18,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using GUI_App;
-using GUI_App.Core.Data.Commands;
-using GUI_App.Core.Data.Providers;
-using GUI_App.Core.History;
 using GUI_App.Core.Models;
 using GUI_App.Core.Shell;
-using GUI_App.Core.Configuration;
-using GUI_App.Core.Licensing;
 using GUI_App.UI;
-using GUI_App.UI.PropertiesDialog;
 using UI = GUI_App.UI;
 
 namespace GUI_App

@@ -15,8 +15,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using GUI_App.Core.FileOperations;
 using GUI_App.Core.Models;
-using GUI_App.Core.Navigation;
-using GUI_App.Core.Settings;
 using GUI_App.Core.Shell;
 using GUI_App.UI;
 using Path = System.IO.Path;

@@ -1,4 +1,3 @@
-using GUI_App.Core.Native;
 using GUI_App.Core.Shell;
 using GUI_App.UI;
 using GUI_App.Core.Models;
