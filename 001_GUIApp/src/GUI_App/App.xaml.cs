@@ -10,6 +10,83 @@ using Newtonsoft.Json;
 namespace GUI_App
 {
     /// <summary>
+    /// <para>The start: one running instance, the saved settings, elevation when asked for, the tray,
+    /// and one window per startup plan.</para>
+    /// </summary>
+    public partial class App : System.Windows.Application
+    {
+        static System.Threading.Mutex? _instanceMutex;
+
+        /// <summary>Lets a restarted process take the single-instance mutex before this one exits.</summary>
+        public static void ReleaseInstanceMutex()
+        {
+            _instanceMutex?.ReleaseMutex();
+            _instanceMutex?.Dispose();
+            _instanceMutex = null;
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+
+            _instanceMutex = new System.Threading.Mutex(true, AppConfig.APP_NAME + " instance", out bool firstInstance);
+            if (!firstInstance)
+            {
+                _instanceMutex.Dispose();
+                _instanceMutex = null;
+                Shutdown(0);
+                return;
+            }
+
+            AppSettings.Load();
+            if (AppSettings.RunAsAdmin && !IsElevated() && RelaunchElevated())
+            {
+                Shutdown(0);
+                return;
+            }
+
+            AppStartupState.StartHiddenToTray = AppSettings.RunMinimized;
+            WindowManager.Initialize();
+            foreach (var plan in WindowLaunchPlanner.ResolveStartupPlans())
+                new MainWindow(plan).Show();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            WindowManager.Dispose();
+            ReleaseInstanceMutex();
+            base.OnExit(e);
+        }
+
+        static bool IsElevated()
+        {
+            using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+            return new System.Security.Principal.WindowsPrincipal(identity)
+                .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+        }
+
+        /// <summary>Starts this program again as administrator; false when the user declines.</summary>
+        static bool RelaunchElevated()
+        {
+            ReleaseInstanceMutex();
+            try
+            {
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!)
+                {
+                    UseShellExecute = true,
+                    Verb = "runas"
+                });
+                return true;
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                _instanceMutex = new System.Threading.Mutex(true, AppConfig.APP_NAME + " instance", out _);
+                return false;
+            }
+        }
+    }
+
+    /// <summary>
     /// <para>One persisted explorer tab. JSON-serializable for direct save.</para>
     /// </summary>
     public sealed class SavedTabSession
