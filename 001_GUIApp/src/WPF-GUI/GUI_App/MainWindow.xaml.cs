@@ -253,9 +253,9 @@ namespace GUI_App
 			var extras = new List<ShellMenuExtra>
 			{
 				new("Open in new tab", () => CreateNewTab(path),
-					placement: ShellMenuPlacement.Bottom),
+					Placement: ShellMenuPlacement.Bottom),
 				new("Open in new window", () => WindowManager.OpenNewWindow(path),
-					placement: ShellMenuPlacement.Bottom)
+					Placement: ShellMenuPlacement.Bottom)
 			};
 
 			var pinExtra = BuildQuickAccessPinExtra(path, ShellMenuPlacement.Bottom);
@@ -266,15 +266,15 @@ namespace GUI_App
 				extras.Add(new ShellMenuExtra(
 					"Move up",
 					() => MoveQuickAccess(node, -1),
-					enabled: _navigationViewModel.CanMoveQuickAccess(node, -1),
-					isSeparatorBefore: true,
-					placement: ShellMenuPlacement.Bottom));
+					Enabled: _navigationViewModel.CanMoveQuickAccess(node, -1),
+					SeparatorBefore: true,
+					Placement: ShellMenuPlacement.Bottom));
 				extras.Add(new ShellMenuExtra(
 					"Move down",
 					() => MoveQuickAccess(node, 1),
-					enabled: _navigationViewModel.CanMoveQuickAccess(node, 1),
-					isSeparatorBefore: false,
-					placement: ShellMenuPlacement.Bottom));
+					Enabled: _navigationViewModel.CanMoveQuickAccess(node, 1),
+					SeparatorBefore: false,
+					Placement: ShellMenuPlacement.Bottom));
 			}
 
 			var owner = new WindowInteropHelper(this).Handle;
@@ -285,10 +285,14 @@ namespace GUI_App
 					if (!ShellContextMenu.Show(
 						owner,
 						new[] { path },
+						backgroundFolder: null,
+						handleVerb: verb => HandleNativeNavigationVerb(verb, node, path),
+						canPaste: null,
+						canPasteShortcut: null,
 						extras: extras,
-						onCommand: verb => HandleNativeNavigationVerb(verb, node, path),
-						hiddenOrderedVerbs: node.IsDrive ? new[] { "Rename" } : null,
-						windowsLabelOverrides: WindowsQuickAccessLabels))
+						afterNativeCommand: null,
+						disabledLabels: node.IsDrive ? new[] { "Rename" } : null,
+						hiddenLabels: WindowsQuickAccessLabels))
 					{
 						StatusLabel.Text = "Could not show the Windows menu.";
 					}
@@ -487,7 +491,8 @@ namespace GUI_App
 				case Key.Escape:
 					if (_menuVisible)
 					{
-						HideAutoHideMenu(focusBody: true);
+						HideAutoHideMenu(immediate: true);
+						FocusFileList();
 						e.Handled = true;
 					}
 

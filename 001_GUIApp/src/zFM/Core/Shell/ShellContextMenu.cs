@@ -837,7 +837,7 @@ public static class ShellContextMenu
         for (var index = 0; index < extras.Count; index++)
         {
             var extra = extras[index];
-            if (extra.Placement != ShellMenuPlacement.Append)
+            if (extra.Placement is not (ShellMenuPlacement.Append or ShellMenuPlacement.Bottom))
             {
                 continue;
             }
