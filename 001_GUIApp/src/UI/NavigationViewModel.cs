@@ -424,7 +424,7 @@ public sealed class NavigationViewModel
         }
     }
 
-    private static bool ShouldShowPath(string path)
+    internal static bool ShouldShowPath(string path)
     {
         try
         {
@@ -555,6 +555,6 @@ public sealed class NavigationViewModel
         }
     }
 
-    private static bool PathEquals(string left, string right) =>
+    internal static bool PathEquals(string left, string right) =>
         string.Equals(Path.TrimEndingDirectorySeparator(left), Path.TrimEndingDirectorySeparator(right), StringComparison.OrdinalIgnoreCase);
 }
