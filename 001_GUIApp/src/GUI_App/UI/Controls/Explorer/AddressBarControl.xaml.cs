@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
 using Text = System.Text;
 
 namespace GUI_App.UI
