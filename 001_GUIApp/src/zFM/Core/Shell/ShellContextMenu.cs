@@ -363,7 +363,7 @@ public static class ShellContextMenu
     private static extern nint SelectObject(nint hdc, nint obj);
 
     [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
-    private static extern bool DeleteObject(nint obj);
+    internal static extern bool DeleteObject(nint obj);
 
     [DllImport("gdi32.dll", EntryPoint = "SetBkMode")]
     private static extern int SetBkMode(nint hdc, int mode);
@@ -375,7 +375,7 @@ public static class ShellContextMenu
     private static extern bool GetTextExtentPoint32W(nint hdc, string text, int length, out SIZE size);
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct SIZE
+    internal struct SIZE
     {
         public int cx;
         public int cy;
@@ -773,7 +773,7 @@ public static class ShellContextMenu
         return unknown as IContextMenu;
     }
 
-    private static nint ParseDisplayName(string path)
+    internal static nint ParseDisplayName(string path)
     {
         Check(SHParseDisplayName(path, 0, out var pidl, 0, out _));
         return pidl;
