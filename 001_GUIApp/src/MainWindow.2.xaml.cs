@@ -182,6 +182,16 @@ namespace GUI_App
                         WindowStartupLocation = WindowStartupLocation.CenterScreen;
                     AppStartupState.StartHiddenToTray = false;
                     await InitializeApplicationAsync();
+
+                    // Run minimized: once the start is validated, every window goes to the tray
+                    if (_wasStartedHiddenToTray && (isActivated || trialValid))
+                    {
+                        foreach (var window in Application.Current.Windows.OfType<MainWindow>())
+                        {
+                            window.ShowInTaskbar = false;
+                            window.Hide();
+                        }
+                    }
                 }
                 else
                 {
