@@ -315,6 +315,7 @@ namespace GUI_App
         {
             if (Windows.Contains(window)) return;
             Windows.Add(window);
+            _sessionSaved = false;   // a new window makes a new session to save
             window.Activated += (_, _) => _lastActiveWindow = window;
             window.Closed += (_, _) =>
             {
