@@ -748,8 +748,8 @@ public partial class MainWindow
             try
             {
                 if (!ShellContextMenu.Show(owner, paths, background, verb => HandleNativeFileVerb(verb, selected),
-                        () => FileClipboard.ContainsFiles(),
-                        () => FileClipboard.ContainsCopiedFiles(),
+                        clicked == null ? () => FileClipboard.ContainsFiles() : null,
+                        clicked == null ? () => FileClipboard.ContainsCopiedFiles() : null,
                         extras,
                         label => AfterNativeFileCommand(background, entriesBefore, label),
                         clicked is { IsDrive: true } ? ["Rename"] : null,
