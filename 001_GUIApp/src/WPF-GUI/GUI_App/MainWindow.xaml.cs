@@ -403,6 +403,8 @@ namespace GUI_App
 
 			if (FileClipboard.SetFiles([path], cut))
 			{
+				if (cut) CutMarks.Set([path]);
+				else CutMarks.Clear();
 				StatusLabel.Text = cut ? "1 item cut" : "1 item copied";
 			}
 			else
