@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace GUI_App.Core.Shell;
@@ -58,12 +59,31 @@ public static class ShellIconCache
 
         try
         {
-            return Freeze(Imaging.CreateBitmapSourceFromHBitmap(bitmap, 0, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions()));
+            return Freeze(FromDibSection(bitmap));
         }
         finally
         {
             ShellContextMenu.DeleteObject(bitmap);
         }
+    }
+
+    // The factory's bitmap is a 32-bit DIB with premultiplied alpha, which CreateBitmapSourceFromHBitmap
+    // drops; its pixels are read as they are, turned upright when the DIB is bottom-up.
+    private static BitmapSource FromDibSection(nint bitmap)
+    {
+        var dib = new DIBSECTION();
+        if (GetObject(bitmap, Marshal.SizeOf<DIBSECTION>(), ref dib) == 0 || dib.bmBitsPixel != 32 || dib.bmBits == 0)
+            return Imaging.CreateBitmapSourceFromHBitmap(bitmap, 0, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+
+        var pixels = new byte[dib.bmWidthBytes * dib.bmHeight];
+        Marshal.Copy(dib.bmBits, pixels, 0, pixels.Length);
+        bool hasAlpha = false;
+        for (int i = 3; i < pixels.Length && !hasAlpha; i += 4)
+            hasAlpha = pixels[i] != 0;
+
+        BitmapSource image = BitmapSource.Create(dib.bmWidth, dib.bmHeight, 96, 96,
+            hasAlpha ? PixelFormats.Pbgra32 : PixelFormats.Bgr32, null, pixels, dib.bmWidthBytes);
+        return dib.biHeight > 0 ? new TransformedBitmap(image, new ScaleTransform(1, -1)) : image;
     }
 
     private static BitmapSource? ListIcon(string name, uint attributes, uint flags, int size)
@@ -134,4 +154,21 @@ public static class ShellIconCache
 
     [DllImport("user32.dll")]
     private static extern bool DestroyIcon(nint icon);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct DIBSECTION
+    {
+        public int bmType, bmWidth, bmHeight, bmWidthBytes;
+        public ushort bmPlanes, bmBitsPixel;
+        public nint bmBits;
+        public int biSize, biWidth, biHeight;
+        public ushort biPlanes, biBitCount;
+        public int biCompression, biSizeImage, biXPelsPerMeter, biYPelsPerMeter, biClrUsed, biClrImportant;
+        public int dsBitfield0, dsBitfield1, dsBitfield2;
+        public nint dshSection;
+        public int dsOffset;
+    }
+
+    [DllImport("gdi32.dll")]
+    private static extern int GetObject(nint bitmap, int size, ref DIBSECTION dib);
 }
