@@ -357,6 +357,7 @@ namespace GUI_App
                 return;
 
             TitleBar_MouseLeftButtonDown(sender, e);
+            e.Handled = true;
         }
 
         private static bool IsInsideButton(DependencyObject? source)
