@@ -136,7 +136,7 @@ namespace GUI_App
             var scrollViewer = FindChild<ScrollViewer>(FileList);
             if (scrollViewer is not null)
             {
-                scrollViewer.ScrollChanged += (_, _) => CancelInlineRename();
+                FileList.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, _) => CancelInlineRename()));
             }
 
             try

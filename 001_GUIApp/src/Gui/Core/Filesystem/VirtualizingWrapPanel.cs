@@ -96,6 +96,7 @@ namespace GUI_App.UI
                 : new Size(Math.Max(_columns * cellWidth, viewportWidth), viewportHeight);
 
             CoerceOffsets();
+            ScrollOwner?.InvalidateScrollInfo();
 
             if (itemCount == 0)
             {
