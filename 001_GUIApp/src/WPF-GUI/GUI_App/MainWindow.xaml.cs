@@ -486,7 +486,7 @@ namespace GUI_App
 				return;
 			}
 
-			switch (e.Key == Key.System ? e.SystemKey : e.Key)
+			switch (e.Key == Key.System && e.SystemKey is Key.Left or Key.Right or Key.Up ? e.SystemKey : e.Key)
 			{
 				case Key.Escape:
 					if (_menuVisible)
