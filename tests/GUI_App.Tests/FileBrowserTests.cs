@@ -8,7 +8,7 @@ public class FileBrowserTests
     private static string[] Names(FileBrowserViewModel browser) => browser.Items.Select(item => item.Name).ToArray();
 
     [Fact]
-    public async Task BrowsesWithHistoryUpAndThisPc()
+    public async Task Browses_with_history_up_and_this_pc()
     {
         using var temp = new TempFolder();
         string sub = temp.Folder("Sub");
@@ -39,7 +39,7 @@ public class FileBrowserTests
     }
 
     [Fact]
-    public async Task SortsFoldersFirstAndReversesOnTheSameColumn()
+    public async Task Sorts_folders_first_and_reverses_on_the_same_column()
     {
         using var temp = new TempFolder();
         temp.Folder("z_dir");
@@ -68,7 +68,7 @@ public class FileBrowserTests
     }
 
     [Fact]
-    public async Task SearchFiltersTheFolderByName()
+    public async Task Search_filters_the_folder_by_name()
     {
         using var temp = new TempFolder();
         temp.Folder("Reports");
@@ -84,7 +84,7 @@ public class FileBrowserTests
     }
 
     [Fact]
-    public async Task DefaultOptionsHideHiddenItemsAndExtensions()
+    public async Task Default_options_hide_hidden_items_and_extensions()
     {
         using var temp = new TempFolder();
         temp.File(".secret");
@@ -99,7 +99,7 @@ public class FileBrowserTests
     }
 
     [Fact]
-    public async Task ViewModeIsRememberedPerFolder()
+    public async Task View_mode_is_remembered_per_folder()
     {
         using var temp = new TempFolder();
         string tiles = temp.Folder("Tiles");
@@ -119,7 +119,7 @@ public class FileBrowserTests
     }
 
     [Fact]
-    public async Task LockedTabRefusesToLeaveItsFolder()
+    public async Task Locked_tab_refuses_to_leave_its_folder()
     {
         using var temp = new TempFolder();
         string locked = temp.Folder("Locked");
@@ -137,7 +137,7 @@ public class FileBrowserTests
     }
 
     [Fact]
-    public async Task MissingFolderLeavesTheTabWhereItWasAndSaysWhy()
+    public async Task Missing_folder_leaves_the_tab_where_it_was_and_says_why()
     {
         using var temp = new TempFolder();
         temp.File("kept.txt");
