@@ -57,6 +57,23 @@ namespace GUI_App
 
 
 
+        // The brushes a dialog takes from the resources its caller hands it.
+        private static readonly string[] _dialogBrushKeys =
+        {
+            "WindowBackgroundBrush", "ForegroundBrush", "SubtleForegroundBrush",
+            "TextBoxBackgroundBrush", "TextBoxBorderBrush",
+            "AccentBrush", "MenuBackgroundBrush", "MenuBorderBrush"
+        };
+
+        public static void CopyDialogBrushes(System.Windows.ResourceDictionary from, System.Windows.ResourceDictionary to)
+        {
+            foreach (string key in _dialogBrushKeys)
+            {
+                if (from.Contains(key))
+                    to[key] = from[key];
+            }
+        }
+
         // ---- Dark theme (matches the current app theme + requested hover colors) ----
         private static readonly Dictionary<string, WpfColor> _darkColors = new()
         {

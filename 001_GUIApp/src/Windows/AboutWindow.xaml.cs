@@ -16,37 +16,7 @@ namespace GUI_App
             AppNameTextBlock.Text = AppConfig.APP_NAME;
             VersionTextBlock.Text = $"Version {Assembly.GetExecutingAssembly().GetName().Version}";
 
-            ApplyTheme(resources);
-        }
-
-        private void ApplyTheme(ResourceDictionary resources)
-        {
-            try
-            {
-                var brushKeys = new[]
-                {
-                    "WindowBackgroundBrush",
-                    "ForegroundBrush",
-                    "SubtleForegroundBrush",
-                    "TextBoxBackgroundBrush",
-                    "TextBoxBorderBrush",
-                    "AccentBrush",
-                    "MenuBackgroundBrush",
-                    "MenuBorderBrush"
-                };
-
-                foreach (var key in brushKeys)
-                {
-                    if (resources.Contains(key))
-                    {
-                        Resources[key] = resources[key];
-                    }
-                }
-            }
-            catch
-            {
-                // Fallback to default theme if resources fail to load
-            }
+            ThemeEngine.CopyDialogBrushes(resources, Resources);
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)
