@@ -48,24 +48,35 @@ public class CopyEngineTests
     [InlineData(ConflictResolution.Skip, false, "old", null)]
     [InlineData(ConflictResolution.KeepBoth, false, "old", "new")]
     [InlineData(ConflictResolution.Skip, true, "old", null)]
+    // A folder and a file of the same name never replace each other.
+    [InlineData(ConflictResolution.Skip, true, "old", null, true, false)]
+    [InlineData(ConflictResolution.KeepBoth, false, "old", "new", true, false)]
+    [InlineData(ConflictResolution.Replace, false, "old", null, false, true)]
+    [InlineData(ConflictResolution.KeepBoth, false, "old", "new", false, true)]
     public void Each_resolution_decides_what_happens_to_an_existing_file(
-        ConflictResolution? resolution, bool isCut, string kept, string? copy)
+        ConflictResolution? resolution, bool isCut, string kept, string? copy,
+        bool sourceIsFolder = false, bool existingIsFolder = false)
     {
         using var temp = new TempFolder();
         var folder = temp.Folder("src/docs");
-        var source = temp.File("src/docs/a.txt", "new");
-        temp.File("dst/docs/a.txt", "old");
+        // A folder "a.txt" holds its content in inner.txt.
+        var source = temp.File(sourceIsFolder ? "src/docs/a.txt/inner.txt" : "src/docs/a.txt", "new");
+        temp.File(existingIsFolder ? "dst/docs/a.txt/inner.txt" : "dst/docs/a.txt", "old");
         var destination = Path.Combine(temp.Path, "dst");
 
         Paste([folder], destination, isCut, new CopyOptions { PreResolvedConflict = resolution });
 
-        Assert.Equal(kept, File.ReadAllText(Path.Combine(destination, "docs/a.txt")));
-        var second = Path.Combine(destination, "docs/a (2).txt");
-        Assert.Equal(copy, File.Exists(second) ? File.ReadAllText(second) : null);
+        Assert.Equal(kept, Content(Path.Combine(destination, "docs/a.txt")));
+        var second = Path.Combine(destination, existingIsFolder ? "docs/a.txt (2)" : "docs/a (2).txt");
+        Assert.Equal(copy, Content(second));
         // A move leaves in place what it did not move.
         if (isCut)
             Assert.True(File.Exists(source));
     }
+
+    static string? Content(string path)
+        => File.Exists(path) ? File.ReadAllText(path)
+            : Directory.Exists(path) ? File.ReadAllText(Path.Combine(path, "inner.txt")) : null;
 
     [Fact]
     public void Skipped_empty_folders_are_not_created_nor_taken_from_a_move()

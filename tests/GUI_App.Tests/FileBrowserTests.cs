@@ -150,5 +150,16 @@ public class FileBrowserTests
         Assert.Equal(temp.Path, browser.CurrentPath);
         Assert.Same(items, browser.Items);
         Assert.NotEmpty(browser.SelectionText);
+
+        // A Back entry that is gone leaves the history: the next Back goes to the one before it.
+        string gone = temp.Folder("A");
+        await browser.NavigateAsync(gone);
+        await browser.NavigateAsync(temp.Folder("B"));
+        Directory.Delete(gone);
+        await browser.GoBackAsync();
+        Assert.EndsWith("B", browser.CurrentPath);
+        Assert.NotEmpty(browser.SelectionText);
+        await browser.GoBackAsync();
+        Assert.Equal(temp.Path, browser.CurrentPath);
     }
 }

@@ -29,10 +29,19 @@ namespace GUI_App
         {
             base.OnStartup(e);
 
-            _instanceMutex = new System.Threading.Mutex(true, AppConfig.APP_NAME + " instance", out bool firstInstance);
+            bool firstInstance;
+            try
+            {
+                _instanceMutex = new System.Threading.Mutex(true, AppConfig.APP_NAME + " instance", out firstInstance);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // The mutex belongs to an elevated instance: another instance is running.
+                firstInstance = false;
+            }
             if (!firstInstance)
             {
-                _instanceMutex.Dispose();
+                _instanceMutex?.Dispose();
                 _instanceMutex = null;
                 Shutdown(0);
                 return;

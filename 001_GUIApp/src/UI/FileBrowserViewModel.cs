@@ -156,7 +156,17 @@ public sealed class FileBrowserViewModel : INotifyPropertyChanged
         }
 
         string previous = CurrentPath;
-        if (!await LoadAsync(path) || previous.Length == 0 || NavigationViewModel.PathEquals(previous, path))
+        Task<bool> load = LoadAsync(path);
+        var loading = _loading!;
+        if (!await load)
+        {
+            // A back or forward entry that can't be read leaves the history; a cancelled load keeps it.
+            if (step != 0 && !loading.IsCancellationRequested)
+                (step < 0 ? _back : _forward).Pop();
+            return;
+        }
+
+        if (previous.Length == 0 || NavigationViewModel.PathEquals(previous, path))
             return;
 
         if (step < 0)

@@ -82,6 +82,17 @@ public static class CopyEngine
             if (options.SkipEmptyFolders && CountFiles(source) == 0)
                 return false;
 
+            // A folder never replaces a file: it is kept beside it or left where it is.
+            if (File.Exists(target))
+            {
+                if (options.PreResolvedConflict != ConflictResolution.KeepBoth)
+                {
+                    _done += CountFiles(source);
+                    return false;
+                }
+                target = GetAvailablePath(target);
+            }
+
             if (isCut && !options.SkipEmptyFolders && !Directory.Exists(target) && !File.Exists(target) &&
                 string.Equals(Path.GetPathRoot(source), Path.GetPathRoot(target), StringComparison.OrdinalIgnoreCase))
             {
@@ -114,7 +125,8 @@ public static class CopyEngine
             if (File.Exists(target) || Directory.Exists(target))
             {
                 var resolution = options.PreResolvedConflict ?? ConflictResolution.Skip;
-                if (resolution == ConflictResolution.Skip)
+                // A file never replaces a folder.
+                if (resolution == ConflictResolution.Skip || (resolution == ConflictResolution.Replace && Directory.Exists(target)))
                     return false;
                 if (resolution == ConflictResolution.KeepBoth)
                     target = GetAvailablePath(target);
