@@ -73,7 +73,7 @@ namespace Frontend
             {
                 InitializeComponent();
                 getAppDir = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                getAppDir = getAppDir.Replace("gui_app.exe", "");
+                getAppDir = Path.GetDirectoryName(getAppDir);
 
                 SecureString tb1str = new SecureString();
                 tb1str = SecuritySettings.ToSecureString(tb5.Password.ToString());
