@@ -93,7 +93,7 @@ public static class CopyEngine
                 target = GetAvailablePath(target);
             }
 
-            if (isCut && !options.SkipEmptyFolders && !Directory.Exists(target) && !File.Exists(target) &&
+            if (isCut && !options.SkipEmptyFolders && !Directory.Exists(target) &&
                 string.Equals(Path.GetPathRoot(source), Path.GetPathRoot(target), StringComparison.OrdinalIgnoreCase))
             {
                 int count = CountFiles(source);
