@@ -331,7 +331,7 @@ namespace GUI_App
             {
                 content = File.ReadAllText(path, Encoding.UTF8);
             }
-            catch { return values; }
+            catch (Exception ex) { throw new IOException("Cannot read the settings file " + path + ".", ex); }
 
             foreach (Match match in FieldRegex.Matches(content))
             {

@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         // Folder names are stable, but extensions and provider-specific names can differ.
         return createdName.Contains(displayedLabel, StringComparison.OrdinalIgnoreCase)
             || createdStem.Contains(displayedLabel, StringComparison.OrdinalIgnoreCase)
-            || displayedLabel.Contains(createdStem, StringComparison.OrdinalIgnoreCase);
+            || createdStem.Length > 0 && displayedLabel.Contains(createdStem, StringComparison.OrdinalIgnoreCase);
     }
 
     private bool HandleNativeFileVerb(string verb, System.Collections.Generic.IReadOnlyList<GUI_App.Core.Models.FileSystemItem> selected)

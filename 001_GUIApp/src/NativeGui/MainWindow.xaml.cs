@@ -442,7 +442,7 @@ public partial class MainWindow : Window
     private double MeasureBreadcrumb(string text)
     {
         var ft = new FormattedText(text, System.Globalization.CultureInfo.CurrentUICulture,
-            System.Windows.FlowDirection.LeftToRight, BreadcrumbTypeface, BreadcrumbSeparatorWidth,
+            System.Windows.FlowDirection.LeftToRight, BreadcrumbTypeface, FontSize,
             System.Windows.Media.Brushes.Black, VisualTreeHelper.GetDpi(this).PixelsPerDip);
         return ft.WidthIncludingTrailingWhitespace + BreadcrumbTextPadding + BreadcrumbSeparatorWidth;
     }

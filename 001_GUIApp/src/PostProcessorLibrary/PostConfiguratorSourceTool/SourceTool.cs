@@ -193,7 +193,7 @@ namespace Frontend
         /// <param name="e"></param>
         private void tb_search_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return)
+            if (e.Key == Key.Return && UIData != null)
             {
                 Event_LV.Items.Clear();
 
@@ -252,6 +252,7 @@ namespace Frontend
 
             grid_controllername.Children.Clear();
             Event_LV.Items.Clear();
+            UIData = null;
 
             byte[] ConverterContent = null;
 
@@ -614,7 +615,7 @@ namespace Frontend
         /// <param name="e"></param>
         private void Tb_searchspecific_string_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return)
+            if (e.Key == Key.Return && UIData != null)
             {
                 Event_LV.Items.Clear();
 

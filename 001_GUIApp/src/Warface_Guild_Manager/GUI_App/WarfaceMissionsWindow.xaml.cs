@@ -283,30 +283,30 @@ public partial class WarfaceMissionsWindow : Window
         {
             if (mission.Name.Length == 0)
             {
-                ShowError("Every mission needs a name.");
                 SelectMission(mission);
+                ShowError("Every mission needs a name.");
                 return;
             }
 
             if (!names.Add(mission.Name))
             {
-                ShowError("There is more than one mission called \"" + mission.Name + "\".");
                 SelectMission(mission);
+                ShowError("There is more than one mission called \"" + mission.Name + "\".");
                 return;
             }
 
             string? incomplete = FirstIncomplete(mission);
             if (incomplete != null)
             {
-                ShowError(mission.Name + ": fill in both score and time for " + incomplete + ", or leave both empty.");
                 SelectMission(mission);
+                ShowError(mission.Name + ": fill in both score and time for " + incomplete + ", or leave both empty.");
                 return;
             }
 
             if (!HasAnyValue(mission))
             {
-                ShowError(mission.Name + ": add a score and time for at least one difficulty.");
                 SelectMission(mission);
+                ShowError(mission.Name + ": add a score and time for at least one difficulty.");
                 return;
             }
         }

@@ -223,6 +223,11 @@ namespace GUI_App.Core.Shell
             {
                 state.UnloadHookAttached = true;
                 image.Unloaded += (_, _) => state.Cancel();
+                image.Loaded += (_, _) =>
+                {
+                    if (state.Cancellation.IsCancellationRequested)
+                        Reload(image);
+                };
             }
 
             return state.Reset();

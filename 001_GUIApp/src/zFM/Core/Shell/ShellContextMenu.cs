@@ -24,7 +24,7 @@ public static class ShellContextMenu
     private const uint IdFallbackPasteShortcut = 36862;
     private const uint IdRangeSize = 8192;
 
-    private static IContextMenu? _activeMenu;
+    private static List<IContextMenu>? _activeMenus;
     private static nint _activeMenuHandle;
 
     private enum MenuKind
@@ -529,7 +529,7 @@ public static class ShellContextMenu
             DisableLabels(popup, disabledLabels);
             PrepareTheme(owner);
             ThemeMenu(popup);
-            _activeMenu = menus[0];
+            _activeMenus = menus;
             _activeMenuHandle = popup;
 
             // Route the menu's owner-draw and popup-persistence messages to the menu
@@ -544,7 +544,7 @@ public static class ShellContextMenu
             RemoveWindowSubclass(owner, proc, 1);
             trackedOwner = 0;
 
-            _activeMenu = null;
+            _activeMenus = null;
             _activeMenuHandle = 0;
             if (selected == 0)
             {
@@ -598,7 +598,7 @@ public static class ShellContextMenu
             {
                 RemoveWindowSubclass(trackedOwner, proc, 1);
             }
-            _activeMenu = null;
+            _activeMenus = null;
             _activeMenuHandle = 0;
             if (popup != 0)
             {
@@ -720,7 +720,14 @@ public static class ShellContextMenu
             absolute.Add(pidl);
             var riid = IidShellFolder;
             Check(SHBindToParent(pidl, ref riid, out var itemParent, out var child));
-            parent ??= itemParent;
+            if (parent is null)
+            {
+                parent = itemParent;
+            }
+            else
+            {
+                Marshal.ReleaseComObject(itemParent);
+            }
             children[index] = child;
         }
 
@@ -740,6 +747,7 @@ public static class ShellContextMenu
         finally
         {
             Marshal.FreeCoTaskMem(array);
+            Marshal.ReleaseComObject(parent);
         }
     }
 
@@ -1076,7 +1084,7 @@ public static class ShellContextMenu
         // Some folder commands are exposed by the user's installed shell extensions, but are also
         // documented as stable registry verbs. Use the original Explorer command template as the
         // final recovery path only after the owning handlers have had their chance to refuse it.
-        if (result < 0 && folder.Length > 0 && TryRunStaticVerb(folder, label))
+        if (result < 0 && kind != MenuKind.Items && folder.Length > 0 && TryRunStaticVerb(folder, label))
         {
             DebugLog("  recovered through the registry static verb");
             return;
@@ -1576,7 +1584,7 @@ public static class ShellContextMenu
                 return 1;
             }
 
-            var menu = _activeMenu;
+            var menu = SourceMenu(msg, wParam, lParam);
             if (menu is not null
                 && (msg == WmMeasureItem || msg == WmDrawItem || msg == WmMenuChar
                     || msg == WmInitMenuPopup && wParam != _activeMenuHandle
@@ -1610,6 +1618,48 @@ public static class ShellContextMenu
         }
 
         return DefSubclassProc(hwnd, msg, wParam, lParam);
+    }
+
+    // Each entry's command ID lies in the range of the source menu that created it; a submenu's
+    // messages go by the ID of the entry that opens it, and the top popup's to the first source.
+    private static IContextMenu? SourceMenu(uint msg, nint wParam, nint lParam)
+    {
+        var menus = _activeMenus;
+        if (menus is null || menus.Count == 0)
+        {
+            return null;
+        }
+
+        var id = msg == WmMeasureItem ? Marshal.PtrToStructure<MEASUREITEMSTRUCT>(lParam).itemID
+            : msg == WmDrawItem ? Marshal.PtrToStructure<DRAWITEMSTRUCT>(lParam).itemID
+            : SubMenuOwnerId(_activeMenuHandle, msg == WmMenuChar ? lParam : wParam);
+        return id < IdFirst ? menus[0] : menus[(int)((SourceBaseId(menus.Count, id) - IdFirst) / IdRangeSize)];
+    }
+
+    // The command ID of the entry that opens subMenu, searched from menu down; 0 when none does.
+    private static uint SubMenuOwnerId(nint menu, nint subMenu)
+    {
+        var count = GetMenuItemCount(menu);
+        for (var index = 0; index < count; index++)
+        {
+            var info = new MENUITEMINFO
+            {
+                cbSize = (uint)Marshal.SizeOf<MENUITEMINFO>(),
+                fMask = MiimId | MiimSubMenu
+            };
+            if (!GetMenuItemInfoW(menu, (uint)index, true, ref info) || info.hSubMenu == 0)
+            {
+                continue;
+            }
+
+            var id = info.hSubMenu == subMenu ? info.wID : SubMenuOwnerId(info.hSubMenu, subMenu);
+            if (id != 0)
+            {
+                return id;
+            }
+        }
+
+        return 0;
     }
 
     private static nint _popupBrush, _hoverBrush, _separatorBrush, _subtlePen, _disabledPen, _menuFont;
