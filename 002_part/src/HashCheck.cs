@@ -109,7 +109,7 @@ class Program
 
     static bool CopyToClipboard(string text)
     {
-        if (!NativeMethods.OpenClipboard(IntPtr.Zero))
+        if (!NativeMethods.OpenClipboard(NativeMethods.GetConsoleWindow()))
             return false;
 
         try
@@ -166,6 +166,9 @@ static class NativeMethods
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern int MessageBoxW(IntPtr hWnd, string lpText, string lpCaption, uint uType);
+
+    [DllImport("kernel32.dll")]
+    public static extern IntPtr GetConsoleWindow();
 
     [DllImport("kernel32.dll", SetLastError = true)]
     public static extern IntPtr GlobalAlloc(uint uFlags, int dwBytes);
