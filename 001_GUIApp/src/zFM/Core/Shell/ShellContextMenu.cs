@@ -1584,11 +1584,10 @@ public static class ShellContextMenu
                 return 1;
             }
 
-            var menu = SourceMenu(msg, wParam, lParam);
-            if (menu is not null
-                && (msg == WmMeasureItem || msg == WmDrawItem || msg == WmMenuChar
+            if ((msg == WmMeasureItem || msg == WmDrawItem || msg == WmMenuChar
                     || msg == WmInitMenuPopup && wParam != _activeMenuHandle
-                    && GetMenuItemCount(wParam) <= 1))
+                    && GetMenuItemCount(wParam) <= 1)
+                && SourceMenu(msg, wParam, lParam) is { } menu)
             {
                 if (menu is IContextMenu3 menu3)
                 {
