@@ -676,7 +676,7 @@ public static class ShellContextMenu
             Marshal.Release(raw);
 
             var menuIid = IidContextMenu;
-            Check(view.GetItemObject(0, ref menuIid, out var menuRaw));
+            Check(view.GetItemObject(SvgioBackground, ref menuIid, out var menuRaw));
             return TakeContextMenu(menuRaw);
         }
         catch (Exception)
