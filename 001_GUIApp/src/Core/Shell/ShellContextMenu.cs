@@ -64,7 +64,7 @@ public static class ShellContextMenu
     private const uint OdtMenu = 1;
     private const uint OdsSelected = 0x0001, OdsGrayed = 0x0002, OdsDisabled = 0x0004;
     private const uint DtLeft = 0x0000, DtRight = 0x0002, DtVCenter = 0x0004, DtSingleLine = 0x0020,
-        DtHidePrefix = 0x0000_0400 << 10; // 0x100000; hides the access-key underline
+        DtHidePrefix = 0x0010_0000; // hides the access-key underline
 
     // GDI.
     private const int BkTransparent = 1;
