@@ -488,16 +488,16 @@ public static class ShellContextMenu
             }
             else
             {
-                var parent = TryCreateFolderMenu(owner, folder, absolute);
-                if (parent is not null)
+                var folderMenu = TryCreateFolderMenu(owner, folder, absolute);
+                if (folderMenu is not null)
                 {
-                    AddSource(MenuKind.Folder, parent);
+                    AddSource(MenuKind.Folder, folderMenu);
                 }
 
-                var view = TryCreateViewMenu(owner, folder, absolute);
-                if (view is not null)
+                var viewMenu = TryCreateViewMenu(owner, folder, absolute);
+                if (viewMenu is not null)
                 {
-                    AddSource(MenuKind.View, view);
+                    AddSource(MenuKind.View, viewMenu);
                 }
 
                 if (menus.Count == 0)
