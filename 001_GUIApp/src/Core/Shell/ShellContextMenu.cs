@@ -1127,11 +1127,11 @@ public static class ShellContextMenu
                 return HResult.ElementNotFound;
             }
 
-            var liveId = selectedId >= idCmdFirst ? selectedId - idCmdFirst : selectedId;
+            var liveOffset = selectedId >= idCmdFirst ? selectedId - idCmdFirst : selectedId;
             var verb = GetCommandVerb(generated, offset);
             if (verb.Length == 0 && liveMenu is not null)
             {
-                verb = GetCommandVerb(liveMenu, liveId);
+                verb = GetCommandVerb(liveMenu, liveOffset);
             }
             if (verb.Length == 0)
             {
@@ -1153,7 +1153,7 @@ public static class ShellContextMenu
             var result = InvokeByOffset(generated, owner, offset);
             if (result < 0 && liveMenu is not null)
             {
-                result = InvokeByOffset(liveMenu, owner, liveId);
+                result = InvokeByOffset(liveMenu, owner, liveOffset);
             }
             if (result < 0 && verb.Length > 0)
             {
