@@ -1542,8 +1542,8 @@ public static class ShellContextMenu
             return;
         }
 
-        var count2 = GetMenuItemCount(menu);
-        for (var index = 0; index < count2; index++)
+        var itemCount = GetMenuItemCount(menu);
+        for (var index = 0; index < itemCount; index++)
         {
             if (VerbFromLabel(GetItemText(menu, index)) == "pasteshortcut")
             {
