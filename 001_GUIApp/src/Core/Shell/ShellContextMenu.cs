@@ -1754,17 +1754,17 @@ public static class ShellContextMenu
                 continue;
             }
 
-            var original = GetItemText(menu, position);
-            var shortcutIndex = original.IndexOf('\t');
-            var displayText = shortcutIndex >= 0 ? original[..shortcutIndex] : original;
-            var shortcutText = shortcutIndex >= 0 ? original[(shortcutIndex + 1)..] : string.Empty;
+            var rawText = GetItemText(menu, position);
+            var shortcutIndex = rawText.IndexOf('\t');
+            var displayText = shortcutIndex >= 0 ? rawText[..shortcutIndex] : rawText;
+            var shortcutText = shortcutIndex >= 0 ? rawText[(shortcutIndex + 1)..] : string.Empty;
 
             var bitmap = IsRealBitmap(item.hbmpItem) ? item.hbmpItem
                 : IsRealBitmap(item.hbmpChecked) ? item.hbmpChecked
                 : IsRealBitmap(item.hbmpUnchecked) ? item.hbmpUnchecked
                 : IntPtr.Zero;
             var themedIndex = _themedItems.Count;
-            _themedItems.Add(new ThemedMenuItem(original, displayText, shortcutText,
+            _themedItems.Add(new ThemedMenuItem(rawText, displayText, shortcutText,
                 (item.fType & MfSeparator) != 0, item.hSubMenu != 0, (item.fState & MfsChecked) != 0, bitmap));
 
             // The owner-draw handler paints the bitmap itself, so the native item image is cleared.
