@@ -648,9 +648,9 @@ public static class ShellContextMenu
     {
         try
         {
-            var parent = BindFolder(folder, absolute);
+            var shellFolder = BindFolder(folder, absolute);
             var riid = IidContextMenu;
-            Check(parent.CreateViewObject(owner, ref riid, out var raw));
+            Check(shellFolder.CreateViewObject(owner, ref riid, out var raw));
             return TakeContextMenu(raw);
         }
         catch (Exception)
@@ -665,9 +665,9 @@ public static class ShellContextMenu
         IShellView? view = null;
         try
         {
-            var parent = BindFolder(folder, absolute);
+            var shellFolder = BindFolder(folder, absolute);
             var riid = IidShellView;
-            Check(parent.CreateViewObject(owner, ref riid, out var raw));
+            Check(shellFolder.CreateViewObject(owner, ref riid, out var raw));
             if (raw == 0)
             {
                 return null;
@@ -700,8 +700,8 @@ public static class ShellContextMenu
             var pidl = ParseDisplayName(folder);
             absolute.Add(pidl);
             var riid = IidShellFolder;
-            Check(desktop.BindToObject(pidl, 0, ref riid, out var parent));
-            return parent;
+            Check(desktop.BindToObject(pidl, 0, ref riid, out var shellFolder));
+            return shellFolder;
         }
         finally
         {
