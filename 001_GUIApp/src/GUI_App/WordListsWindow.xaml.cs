@@ -6,7 +6,7 @@ using System.Windows.Controls;
 
 namespace GUI_App
 {
-    // Editor for the greeting triggers, what the bot answers with, and the swear karma list.
+    // Editor for the greeting triggers, what the bot answers with, and the bad-words lists.
     // Each greeting keeps its own words and reply, switching the list on the left swaps the panel
     // on the right, and Restore in either editor sets the built-in text back in the box
     // without saving, like every other field in this window.
