@@ -275,7 +275,7 @@ public partial class MainWindow
 
         if (resolved)
         {
-            var hoveredName = (container as ListViewItem)?.DataContext is FileSystemItem item
+            var hoveredName = container?.DataContext is FileSystemItem item
                 ? item.Name
                 : _viewModel.TabTitle;
             ShowDropLabel(e.GetPosition(FileList), internalMove, hoveredName);
@@ -428,7 +428,7 @@ public partial class MainWindow
     private string? GetDropFolder(DragEventArgs e)
     {
         var container = GetFolderContainerAt(e.OriginalSource as DependencyObject);
-        var item = (container as ListViewItem)?.DataContext as FileSystemItem;
+        var item = container?.DataContext as FileSystemItem;
 
         // Land on the hovered folder. Over empty space the drop goes to the current folder;
         // This PC has no folder of its own, so there it is refused.
