@@ -253,7 +253,7 @@ public partial class MainWindow
         // The drag is over the list, so clear any lingering navigation pane highlight.
         ClearNavigationDropFeedback();
 
-        var resolved = TryResolveDrop(e, out _, out _, out var internalMove);
+        var resolved = TryResolveDrop(e, out _, out _, out var isCut);
 
         // Items dragged out of the Recycle Bin carry shell items rather than file paths; accept
         // them here and resolve them on drop.
@@ -262,13 +262,13 @@ public partial class MainWindow
             && RecycleBinShell.HasShellItems(e.Data))
         {
             resolved = true;
-            internalMove = !e.KeyStates.HasFlag(DragDropKeyStates.ControlKey);
+            isCut = !e.KeyStates.HasFlag(DragDropKeyStates.ControlKey);
         }
 
         var container = resolved ? GetFolderContainerAt(e.OriginalSource as DependencyObject) : null;
 
         e.Effects = resolved
-            ? internalMove ? DragDropEffects.Move : DragDropEffects.Copy
+            ? isCut ? DragDropEffects.Move : DragDropEffects.Copy
             : DragDropEffects.None;
 
         SetDropHighlight(container);
@@ -278,7 +278,7 @@ public partial class MainWindow
             var hoveredName = container?.DataContext is FileSystemItem item
                 ? item.Name
                 : _viewModel.TabTitle;
-            ShowDropLabel(e.GetPosition(FileList), internalMove, hoveredName);
+            ShowDropLabel(e.GetPosition(FileList), isCut, hoveredName);
         }
         else
         {
