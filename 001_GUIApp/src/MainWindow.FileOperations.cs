@@ -180,19 +180,19 @@ public partial class MainWindow : Window
 
     private void SetFileMenuMode(bool hasItem)
     {
-        var item = hasItem ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-        var empty = hasItem ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+        var itemVisibility = hasItem ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        var emptyVisibility = hasItem ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
 
         foreach (var element in new[] { MenuCopy, MenuCut, MenuOpen, MenuOpenLocation, MenuOpenInNewTab, MenuOpenInNewWindow, MenuRename, MenuDelete, MenuProperties })
-            element.Visibility = item;
-        MenuSeparatorItem1.Visibility = item;
-        MenuSeparatorItem2.Visibility = item;
-        MenuSeparatorItem3.Visibility = item;
+            element.Visibility = itemVisibility;
+        MenuSeparatorItem1.Visibility = itemVisibility;
+        MenuSeparatorItem2.Visibility = itemVisibility;
+        MenuSeparatorItem3.Visibility = itemVisibility;
 
-        MenuSeparatorEmpty.Visibility = empty;
-        MenuPaste.Visibility = empty;
-        MenuNew.Visibility = empty;
-        MenuRefresh.Visibility = empty;
+        MenuSeparatorEmpty.Visibility = emptyVisibility;
+        MenuPaste.Visibility = emptyVisibility;
+        MenuNew.Visibility = emptyVisibility;
+        MenuRefresh.Visibility = emptyVisibility;
     }
 
     // ---------- Item actions ----------
