@@ -11,7 +11,7 @@ using WinFormsDialogResult = System.Windows.Forms.DialogResult;
 namespace GUI_App;
 
 /// <summary>
-/// Reset Explorer-style interaction and chrome logic for the custom-chrome shell.
+/// Explorer-style interaction and chrome logic for the custom-chrome shell.
 /// </summary>
 public partial class MainWindow : Window
 {
