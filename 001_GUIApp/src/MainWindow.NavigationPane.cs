@@ -78,8 +78,8 @@ namespace GUI_App
 			target = null;
 			insertAfter = false;
 
-			if (e.Data.GetData(NavigationReorderFormat) is not NavigationNode dragued
-				|| !_navigationViewModel.IsQuickAccess(dragued)
+			if (e.Data.GetData(NavigationReorderFormat) is not NavigationNode dragged
+				|| !_navigationViewModel.IsQuickAccess(dragged)
 				|| _navigationViewModel.IsQuickAccessOrderPinned)
 			{
 				return false;
@@ -88,7 +88,7 @@ namespace GUI_App
 			if (e.OriginalSource is not DependencyObject source
 				|| FindTreeViewItem(source) is not { } hovered
 				|| hovered.DataContext is not NavigationNode row
-				|| ReferenceEquals(row, dragued)
+				|| ReferenceEquals(row, dragged)
 				|| !_navigationViewModel.IsQuickAccess(row))
 			{
 				return false;
@@ -729,8 +729,7 @@ namespace GUI_App
 					mode == ViewMode.List ? "ListItemsPanel" : "TileItemsPanel");
 			}
 
-			var size = ViewModeInfo.IconSize(mode);
-			ViewMetrics.SetIconSize(FileList, size);
+			ViewMetrics.SetIconSize(FileList, ViewModeInfo.IconSize(mode));
 
 			var (tileWidth, tileHeight) = ViewModeInfo.CellSize(mode);
 			ViewMetrics.SetTileWidth(FileList, tileWidth);
