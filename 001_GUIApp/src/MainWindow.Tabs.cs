@@ -142,7 +142,7 @@ namespace GUI_App
             try
             {
                 var navigationTask = _navigationViewModel.LoadAsync();
-                var startupTasks = _startupTabs.Select(entry => StartTabAsync(entry.Item1, entry.Item2));
+                var startupTasks = _startupTabs.Select(entry => StartTabAsync(entry.ViewModel, entry.Path));
                 await Task.WhenAll(navigationTask, Task.WhenAll(startupTasks));
                 _navigationViewModel.SelectPath(_viewModel.CurrentPath);
             }
@@ -482,8 +482,7 @@ namespace GUI_App
 
         private void CreateNewTab()
         {
-            var location = AppSettings.NewTabLocation;
-            var startPath = location switch
+            var startPath = AppSettings.NewTabLocation switch
             {
                 NewTabStartLocation.ThisPc => "This PC",
                 NewTabStartLocation.Documents => GetDocumentsFolder(),
