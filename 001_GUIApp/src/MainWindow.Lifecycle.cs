@@ -24,11 +24,11 @@ namespace GUI_App
 {
     public partial class MainWindow : Window
     {
-        // ── Virtualized panel helpers (VirtualWrapPanel) ───────────────────
+        // ── Virtualized panel helpers (VirtualizingWrapPanel) ───────────────────
         private int GetPanelCount(Func<UI.VirtualizingWrapPanel, int> selector)
         {
-            var vwp = FindChild<UI.VirtualizingWrapPanel>(FileList);
-            return vwp != null ? selector(vwp) : 1;
+            var panel = FindChild<UI.VirtualizingWrapPanel>(FileList);
+            return panel != null ? selector(panel) : 1;
         }
 
         private static T FindChild<T>(DependencyObject root) where T : DependencyObject
