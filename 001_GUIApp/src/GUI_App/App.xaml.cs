@@ -337,9 +337,9 @@ namespace GUI_App
 
         public static void OpenNewWindow(string? path)
         {
-            var w = new MainWindow(WindowLaunchPlanner.CreateSingleWindowPlan(path, Windows.Count));
-            w.Show();
-            w.Activate();
+            var window = new MainWindow(WindowLaunchPlanner.CreateSingleWindowPlan(path, Windows.Count));
+            window.Show();
+            window.Activate();
             EnableTrayMenuItems();
         }
 
