@@ -367,7 +367,6 @@ public sealed class NavigationViewModel
             string[] paths = _quickAccess.Children
                 .Select(child => child.FullPath)
                 .Where(path => !string.IsNullOrEmpty(path))
-                .Select(path => path!)
                 .ToArray();
             if (paths.Length == 0)
             {
