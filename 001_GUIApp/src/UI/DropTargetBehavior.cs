@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace GUI_App.UI
 {
-    /// <summary><para>Attached state shared by the details pane and fixed gallery container.</para></summary>
+    /// <summary><para>Attached drop state of the file list's items and the navigation pane's rows, for their style triggers.</para></summary>
     public static class DropTargetBehavior
     {
         public static readonly DependencyProperty IsDropTargetProperty =
