@@ -38,7 +38,7 @@ namespace GUI_App.Core.Shell
         private sealed class RequestState
         {
             public CancellationTokenSource Cancellation { get; private set; } = new();
-            public bool UnloadHookAttached { get; set; }
+            public bool LoadHooksAttached { get; set; }
 
             public CancellationToken Reset()
             {
@@ -219,9 +219,9 @@ namespace GUI_App.Core.Shell
         private static CancellationToken BeginRequest(Image image)
         {
             var state = Requests.GetValue(image, _ => new RequestState());
-            if (!state.UnloadHookAttached)
+            if (!state.LoadHooksAttached)
             {
-                state.UnloadHookAttached = true;
+                state.LoadHooksAttached = true;
                 image.Unloaded += (_, _) => state.Cancel();
                 image.Loaded += (_, _) =>
                 {
