@@ -292,7 +292,7 @@ namespace Frontend
                     }
                     Event_LV.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription("Content", ListSortDirection.Ascending));
 
-                    int iTest1 = 0;
+                    int buttonTop = 0;
                     grid_controllername.Children.Clear();
                     grid_controllername.Height = 200;
                     System.Windows.Controls.Button button1 = new System.Windows.Controls.Button();
@@ -306,8 +306,8 @@ namespace Frontend
                     Thickness buttonMargin = button1.Margin;
                     buttonMargin = button1.Margin;
                     buttonMargin.Left = 10;
-                    buttonMargin.Top = iTest1;
-                    iTest1 = iTest1 + 40;
+                    buttonMargin.Top = buttonTop;
+                    buttonTop = buttonTop + 40;
                     button1.Margin = buttonMargin;
                     button1.VerticalAlignment = VerticalAlignment.Top;
                     button1.HorizontalAlignment = HorizontalAlignment.Left;
@@ -316,7 +316,7 @@ namespace Frontend
                     button1.Click += new System.Windows.RoutedEventHandler(ShowAll);
                     grid_controllername.Children.Add(button1);
 
-                    if (iTest1 > 200)
+                    if (buttonTop > 200)
                     {
                         grid_controllername.Height = grid_controllername.Height + 40;
                     }
@@ -332,8 +332,8 @@ namespace Frontend
                     buttonMargin = button1.Margin;
                     buttonMargin = button1.Margin;
                     buttonMargin.Left = 10;
-                    buttonMargin.Top = iTest1;
-                    iTest1 = iTest1 + 40;
+                    buttonMargin.Top = buttonTop;
+                    buttonTop = buttonTop + 40;
                     button1.Margin = buttonMargin;
                     button1.VerticalAlignment = VerticalAlignment.Top;
                     button1.HorizontalAlignment = HorizontalAlignment.Left;
@@ -342,7 +342,7 @@ namespace Frontend
                     button1.Click += new System.Windows.RoutedEventHandler(ShowStandardCommands);
                     grid_controllername.Children.Add(button1);
 
-                    if (iTest1 > 200)
+                    if (buttonTop > 200)
                     {
                         grid_controllername.Height = grid_controllername.Height + 40;
                     }
@@ -360,8 +360,8 @@ namespace Frontend
                         buttonMargin = button1.Margin;
                         buttonMargin = button1.Margin;
                         buttonMargin.Left = 10;
-                        buttonMargin.Top = iTest1;
-                        iTest1 = iTest1 + 40;
+                        buttonMargin.Top = buttonTop;
+                        buttonTop = buttonTop + 40;
                         button1.Margin = buttonMargin;
                         button1.VerticalAlignment = VerticalAlignment.Top;
                         button1.HorizontalAlignment = HorizontalAlignment.Left;
@@ -370,7 +370,7 @@ namespace Frontend
                         button1.Click += new System.Windows.RoutedEventHandler(ShowOnlyController);
                         grid_controllername.Children.Add(button1);
 
-                        if (iTest1 > 200)
+                        if (buttonTop > 200)
                         {
                             grid_controllername.Height = grid_controllername.Height + 40;
                         }
@@ -388,8 +388,8 @@ namespace Frontend
                     buttonMargin = button1.Margin;
                     buttonMargin = button1.Margin;
                     buttonMargin.Left = 10;
-                    buttonMargin.Top = iTest1;
-                    iTest1 = iTest1 + 40;
+                    buttonMargin.Top = buttonTop;
+                    buttonTop = buttonTop + 40;
                     button1.Margin = buttonMargin;
                     button1.VerticalAlignment = VerticalAlignment.Top;
                     button1.HorizontalAlignment = HorizontalAlignment.Left;
@@ -398,7 +398,7 @@ namespace Frontend
                     button1.Click += new System.Windows.RoutedEventHandler(ShowPretreatmentCommands);
                     grid_controllername.Children.Add(button1);
 
-                    if (iTest1 > 200)
+                    if (buttonTop > 200)
                     {
                         grid_controllername.Height = grid_controllername.Height + 40;
                     }
