@@ -304,7 +304,6 @@ namespace Frontend
                     button1.VerticalContentAlignment = VerticalAlignment.Top;
                     button1.HorizontalContentAlignment = HorizontalAlignment.Center;
                     Thickness buttonMargin = button1.Margin;
-                    buttonMargin = button1.Margin;
                     buttonMargin.Left = 10;
                     buttonMargin.Top = buttonTop;
                     buttonTop = buttonTop + 40;
@@ -329,7 +328,6 @@ namespace Frontend
                     button1.FontSize = 14;
                     button1.VerticalContentAlignment = VerticalAlignment.Top;
                     button1.HorizontalContentAlignment = HorizontalAlignment.Center;
-                    buttonMargin = button1.Margin;
                     buttonMargin = button1.Margin;
                     buttonMargin.Left = 10;
                     buttonMargin.Top = buttonTop;
@@ -358,7 +356,6 @@ namespace Frontend
                         button1.VerticalContentAlignment = VerticalAlignment.Top;
                         button1.HorizontalContentAlignment = HorizontalAlignment.Center;
                         buttonMargin = button1.Margin;
-                        buttonMargin = button1.Margin;
                         buttonMargin.Left = 10;
                         buttonMargin.Top = buttonTop;
                         buttonTop = buttonTop + 40;
@@ -385,7 +382,6 @@ namespace Frontend
                     button1.FontSize = 14;
                     button1.VerticalContentAlignment = VerticalAlignment.Top;
                     button1.HorizontalContentAlignment = HorizontalAlignment.Center;
-                    buttonMargin = button1.Margin;
                     buttonMargin = button1.Margin;
                     buttonMargin.Left = 10;
                     buttonMargin.Top = buttonTop;
