@@ -415,8 +415,8 @@ namespace Frontend
                 childButton.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
             }
 
-            var item = (Button)sender;
-            string controllerName = item.Content.ToString();
+            var clickedButton = (Button)sender;
+            string controllerName = clickedButton.Content.ToString();
             SearchSelectedController = controllerName;
 
             Event_LV.Items.Clear();
@@ -430,7 +430,7 @@ namespace Frontend
                     Event_LV.Items.Add(lvi);
                 }
             }
-            item.Background = System.Windows.Media.Brushes.LightSeaGreen;
+            clickedButton.Background = System.Windows.Media.Brushes.LightSeaGreen;
             Event_LV.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription("Content", ListSortDirection.Ascending));
             rtb_code.Document.Blocks.Clear();
             tb_filename.Text = string.Empty;
@@ -460,8 +460,8 @@ namespace Frontend
                 childButton.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
             }
 
-            var item = (Button)sender;
-            string controllerName = item.Content.ToString();
+            var clickedButton = (Button)sender;
+            string controllerName = clickedButton.Content.ToString();
             SearchSelectedController = controllerName;
 
             Event_LV.Items.Clear();
@@ -474,7 +474,7 @@ namespace Frontend
                     Event_LV.Items.Add(lvi);
                 }
             }
-            item.Background = System.Windows.Media.Brushes.LightSeaGreen;
+            clickedButton.Background = System.Windows.Media.Brushes.LightSeaGreen;
             Event_LV.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription("Content", ListSortDirection.Ascending));
             rtb_code.Document.Blocks.Clear();
             tb_filename.Text = string.Empty;
@@ -502,8 +502,8 @@ namespace Frontend
                 childButton.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
             }
 
-            var item = (Button)sender;
-            string controllerName = item.Content.ToString();
+            var clickedButton = (Button)sender;
+            string controllerName = clickedButton.Content.ToString();
             SearchSelectedController = controllerName;
 
             Event_LV.Items.Clear();
@@ -517,7 +517,7 @@ namespace Frontend
                     Event_LV.Items.Add(lvi);
                 }
             }
-            item.Background = System.Windows.Media.Brushes.LightSeaGreen;
+            clickedButton.Background = System.Windows.Media.Brushes.LightSeaGreen;
             Event_LV.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription("Content", ListSortDirection.Ascending));
             rtb_code.Document.Blocks.Clear();
             tb_filename.Text = string.Empty;
@@ -545,8 +545,8 @@ namespace Frontend
                 childButton.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
             }
 
-            var item = (Button)sender;
-            string controllerName = item.Content.ToString();
+            var clickedButton = (Button)sender;
+            string controllerName = clickedButton.Content.ToString();
             SearchSelectedController = controllerName;
 
             Event_LV.Items.Clear();
@@ -560,7 +560,7 @@ namespace Frontend
                     Event_LV.Items.Add(lvi);
                 }
             }
-            item.Background = System.Windows.Media.Brushes.LightSeaGreen;
+            clickedButton.Background = System.Windows.Media.Brushes.LightSeaGreen;
             Event_LV.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription("Content", ListSortDirection.Ascending));
             rtb_code.Document.Blocks.Clear();
             tb_filename.Text = string.Empty;
