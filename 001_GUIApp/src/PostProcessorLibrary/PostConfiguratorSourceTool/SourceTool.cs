@@ -345,10 +345,10 @@ namespace Frontend
                         grid_controllername.Height = grid_controllername.Height + 40;
                     }
 
-                    foreach (string item in UIData.m_ListOfControllerNames)
+                    foreach (string controllerName in UIData.m_ListOfControllerNames)
                     {
                         button1 = new System.Windows.Controls.Button();
-                        button1.Content = item;
+                        button1.Content = controllerName;
                         button1.Name = "txtProp";
                         button1.Width = 200;
                         button1.Height = 30;
