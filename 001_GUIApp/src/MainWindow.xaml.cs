@@ -790,7 +790,7 @@ public partial class MainWindow
         if (!Directory.Exists(path))
             return null;
 
-        var existing = _navigationViewModel.FindQuickAccessPath(path);
+        var existing = _navigationViewModel.FindQuickAccessNode(path);
         if (existing == null)
         {
             return new ShellMenuExtra("Pin to Quick access", () =>

@@ -73,7 +73,7 @@ public sealed class NavigationViewModel
         return IsQuickAccessOrderPinned;
     }
 
-    public NavigationNode FindQuickAccessPath(string path)
+    public NavigationNode FindQuickAccessNode(string path)
     {
         if (_quickAccess == null || string.IsNullOrEmpty(path))
         {
