@@ -259,7 +259,7 @@ public partial class MainWindow
         // them here and resolve them on drop.
         if (!resolved && !_internalDrag
             && GetDropFolder(e) != null
-            && RecycleBinShell.HasShellItems(e.Data))
+            && RecycleBinShell.HasRecycleBinItems(e.Data))
         {
             resolved = true;
             isCut = !e.KeyStates.HasFlag(DragDropKeyStates.ControlKey);

@@ -41,7 +41,7 @@ public static partial class RecycleBinShell
 
     public static bool CanUndoRecycleBinDelete => _lastDelete is { Count: > 0 };
 
-    public static bool HasShellItems(System.Windows.IDataObject data)
+    public static bool HasRecycleBinItems(System.Windows.IDataObject data)
     {
         using var drag = TryCaptureDrag(data);
         return drag is { Count: > 0 };
