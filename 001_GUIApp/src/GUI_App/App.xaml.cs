@@ -178,8 +178,8 @@ namespace GUI_App
                 result.Add(new SavedWindowSession
                 {
                     Tabs = tabs,
-                    ActiveTab = Math.Clamp(window.ActiveTab - window.Tabs.Take(window.ActiveTab)
-                        .Count(tab => string.IsNullOrWhiteSpace(tab.Path)), 0, tabs.Count - 1)
+                    ActiveTab = Math.Clamp(window.Tabs.Take(window.ActiveTab)
+                        .Count(tab => !string.IsNullOrWhiteSpace(tab.Path)), 0, tabs.Count - 1)
                 });
                 if (result.Count >= MaxWindows) break;
             }
