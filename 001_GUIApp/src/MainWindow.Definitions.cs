@@ -15,7 +15,7 @@ namespace GUI_App;
 /// </summary>
 public partial class MainWindow : Window
 {
-    private static readonly string[] WindowsQuickAccessLabels =
+    private static readonly string[] WindowsPinLabels =
     [
         "Pin to Quick access",
         "Unpin from Quick access",

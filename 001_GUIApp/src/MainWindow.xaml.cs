@@ -753,7 +753,7 @@ public partial class MainWindow
                         extras,
                         label => AfterNativeFileCommand(background, entriesBefore, label),
                         clicked is { IsDrive: true } ? ["Rename"] : null,
-                        WindowsQuickAccessLabels))
+                        WindowsPinLabels))
                 {
                     StatusLabel.Text = "Could not show the Windows menu.";
                 }
