@@ -87,9 +87,9 @@ namespace GUI_App
 
 			if (e.OriginalSource is not DependencyObject source
 				|| FindTreeViewItem(source) is not { } hovered
-				|| hovered.DataContext is not NavigationNode row
-				|| ReferenceEquals(row, dragged)
-				|| !_navigationViewModel.IsQuickAccess(row))
+				|| hovered.DataContext is not NavigationNode hoveredNode
+				|| ReferenceEquals(hoveredNode, dragged)
+				|| !_navigationViewModel.IsQuickAccess(hoveredNode))
 			{
 				return false;
 			}
@@ -101,7 +101,7 @@ namespace GUI_App
 			double height = rowElement?.ActualHeight ?? hovered.ActualHeight;
 
 			container = hovered;
-			target = row;
+			target = hoveredNode;
 			insertAfter = pointerY > height / 2;
 			return true;
 		}
@@ -292,7 +292,7 @@ namespace GUI_App
 						extras: extras,
 						afterNativeCommand: null,
 						disabledLabels: node.IsDrive ? new[] { "Rename" } : null,
-						hiddenLabels: WindowsQuickAccessLabels))
+						hiddenLabels: WindowsPinLabels))
 					{
 						StatusLabel.Text = "Could not show the Windows menu.";
 					}
