@@ -660,8 +660,7 @@ namespace GUI_App
 
         private void NavigationTree_DragLeave(object sender, DragEventArgs e)
         {
-            var bounds = new Rect(NavigationTree.RenderSize);
-            if (!bounds.Contains(e.GetPosition(NavigationTree)))
+            if (!new Rect(NavigationTree.RenderSize).Contains(e.GetPosition(NavigationTree)))
             {
                 ClearNavigationDropFeedback();
             }
