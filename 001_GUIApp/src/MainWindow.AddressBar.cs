@@ -84,15 +84,15 @@ public partial class MainWindow : Window
 
         TabStrip.SelectedItem = keep;
         SetActiveTab(keep);
-        var done = closed == 1 ? "Closed 1 other tab" : $"Closed {closed} other tabs";
+        var closedText = closed == 1 ? "Closed 1 other tab" : $"Closed {closed} other tabs";
         if (skippedPinned == 0)
         {
-            StatusLabel.Text = done + '.';
+            StatusLabel.Text = closedText + '.';
         }
         else
         {
             var kept = skippedPinned == 1 ? "1 pinned tab stays open" : $"{skippedPinned} pinned tabs stay open";
-            StatusLabel.Text = done + "; " + kept + '.';
+            StatusLabel.Text = closedText + "; " + kept + '.';
         }
     }
 
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         }
 
         var active = 0;
-        if (_activeTab is var current && current is not null && tabs.Count > 0)
+        if (_activeTab is { } current && tabs.Count > 0)
         {
             var selected = _tabs.IndexOf(current);
             for (var i = 0; i < selected && i < _tabs.Count; i++)
@@ -424,13 +424,13 @@ public partial class MainWindow : Window
             return;
         }
 
-        var reserved = availableWidth - BreadcrumbEllipsisWidth;
+        var widthForCrumbs = availableWidth - BreadcrumbEllipsisWidth;
         var used = 0.0;
         var take = 0;
         for (var i = all.Count - 1; i >= 0; i--)
         {
             var w = MeasureBreadcrumb(all[i].Name);
-            if (take > 0 && used + w > reserved) break;
+            if (take > 0 && used + w > widthForCrumbs) break;
             used += w;
             take++;
         }
