@@ -143,14 +143,14 @@ namespace GUI_App
             if (_launchPlan.CascadeIndex <= 0) return;
             this.WindowStartupLocation = WindowStartupLocation.Manual;
             // Offset each window by 30px from center
-            double offsetX = (SystemParameters.WorkArea.Width - this.Width) / 2;
-            double offsetY = (SystemParameters.WorkArea.Height - this.Height) / 2;
+            double centeredLeft = (SystemParameters.WorkArea.Width - this.Width) / 2;
+            double centeredTop = (SystemParameters.WorkArea.Height - this.Height) / 2;
             double cascade = 30 * Math.Min(_launchPlan.CascadeIndex, 8);
             double maxLeft = SystemParameters.WorkArea.Right - this.Width;
             double maxTop = SystemParameters.WorkArea.Bottom - this.Height;
-            this.Left = Math.Clamp(offsetX + cascade, SystemParameters.WorkArea.Left,
+            this.Left = Math.Clamp(centeredLeft + cascade, SystemParameters.WorkArea.Left,
                 Math.Max(SystemParameters.WorkArea.Left, maxLeft));
-            this.Top = Math.Clamp(offsetY + cascade, SystemParameters.WorkArea.Top,
+            this.Top = Math.Clamp(centeredTop + cascade, SystemParameters.WorkArea.Top,
                 Math.Max(SystemParameters.WorkArea.Top, maxTop));
         }
 
@@ -509,9 +509,9 @@ namespace GUI_App
             }
             catch (Exception ex)
             {
-                var updateDialog = new MessageDialogWindow(this.Resources, "Check for Updates", $"Could not check for updates.\n\n{ex.Message}");
-                if (this.IsLoaded) updateDialog.Owner = this;
-                updateDialog.ShowDialog();
+                var errorDialog = new MessageDialogWindow(this.Resources, "Check for Updates", $"Could not check for updates.\n\n{ex.Message}");
+                if (this.IsLoaded) errorDialog.Owner = this;
+                errorDialog.ShowDialog();
             }
         }
 
