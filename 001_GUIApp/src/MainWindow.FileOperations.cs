@@ -720,8 +720,7 @@ public partial class MainWindow : Window
             return;
 
         var dialog = new RenameWindow(GetRenameEditName(item)) { Owner = this };
-        bool confirmed = dialog.ShowDialog() == true;
-        if (!confirmed)
+        if (dialog.ShowDialog() != true)
             return;
 
         await RenameItemAsync(item, BuildRenameName(item, dialog.NewName));

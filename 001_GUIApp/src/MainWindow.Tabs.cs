@@ -133,8 +133,7 @@ namespace GUI_App
                 return;
 
             _shellLoaded = true;
-            var scrollViewer = FindChild<ScrollViewer>(FileList);
-            if (scrollViewer is not null)
+            if (FindChild<ScrollViewer>(FileList) is not null)
             {
                 FileList.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, _) => CancelInlineRename()));
             }
@@ -247,8 +246,7 @@ namespace GUI_App
             if (e.OriginalSource is DependencyObject source && IsInsideButton(source))
                 return;
 
-            var hitElement = TabStrip.InputHitTest(e.GetPosition(TabStrip));
-            if (GetTabAt(hitElement as DependencyObject) is not { } tab)
+            if (GetTabAt(TabStrip.InputHitTest(e.GetPosition(TabStrip)) as DependencyObject) is not { } tab)
                 return;
 
             _tabDragStartPoint = e.GetPosition(TabStrip);
