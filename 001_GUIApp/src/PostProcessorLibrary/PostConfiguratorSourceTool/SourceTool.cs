@@ -103,14 +103,14 @@ namespace Frontend
         {
             if (Event_LV.SelectedItem != null)
             {
-                Backend.TclItem EventContent = (Backend.TclItem)((FrameworkElement)Event_LV.SelectedItem).DataContext;
-                DescriptionItem = EventContent;
+                Backend.TclItem selectedItem = (Backend.TclItem)((FrameworkElement)Event_LV.SelectedItem).DataContext;
+                DescriptionItem = selectedItem;
                 rtb_code.Document.Blocks.Clear();
                 rtb_code.Document.PageWidth = 1200;
-                rtb_code.AppendText(EventContent.m_TclContent);
-                tb_controllertype.Text = EventContent.m_ControllerType;
-                tb_description.Text = EventContent.m_TclDescription;
-                tb_filename.Text = EventContent.m_TclFileName;
+                rtb_code.AppendText(selectedItem.m_TclContent);
+                tb_controllertype.Text = selectedItem.m_ControllerType;
+                tb_description.Text = selectedItem.m_TclDescription;
+                tb_filename.Text = selectedItem.m_TclFileName;
 
                 if (tb_searchspecific_string.Text.Length > 0)
                 {
@@ -154,10 +154,8 @@ namespace Frontend
 
                     foreach (Match match in matches)
                     {
-                        int startIndex = match.Index;
-                        int length = match.Length;
-                        TextPointer start = pointer.GetPositionAtOffset(startIndex);
-                        TextPointer end = start.GetPositionAtOffset(length);
+                        TextPointer start = pointer.GetPositionAtOffset(match.Index);
+                        TextPointer end = start.GetPositionAtOffset(match.Length);
                         yield return new TextRange(start, end);
                     }
                 }
@@ -247,8 +245,8 @@ namespace Frontend
         /// </summary>
         private void LoadFile()
         {
-            string lcb_version = cb_version.SelectedItem.ToString().Replace("Version ", "");
-            lcb_version = lcb_version.Replace(".", "_");
+            string fileVersion = cb_version.SelectedItem.ToString().Replace("Version ", "");
+            fileVersion = fileVersion.Replace(".", "_");
 
             grid_controllername.Children.Clear();
             Event_LV.Items.Clear();
@@ -256,24 +254,22 @@ namespace Frontend
 
             byte[] ConverterContent = null;
 
-            if (File.Exists(getAppDir + "\\Data\\LibraryData_v" + lcb_version + ".ngh") == true)
+            if (File.Exists(getAppDir + "\\Data\\LibraryData_v" + fileVersion + ".ngh") == true)
             {
                 byte[] ConverterData1;
 
                 if (eVhandler == 0)
                 {
-                    ConverterContent = File.ReadAllBytes(getAppDir + "\\Data\\LibraryData_v" + lcb_version + ".ngh");
+                    ConverterContent = File.ReadAllBytes(getAppDir + "\\Data\\LibraryData_v" + fileVersion + ".ngh");
                 }
                 else
                 {
-                    ConverterData1 = File.ReadAllBytes(getAppDir + "\\Data\\LibraryData_v" + lcb_version + ".ngh");
+                    ConverterData1 = File.ReadAllBytes(getAppDir + "\\Data\\LibraryData_v" + fileVersion + ".ngh");
                     Backend.GeneralMethods.DecryptData(ConverterData1, ref ConverterContent, tb3str, tb4str);
 
                 }
 
-                Backend.DataTable iTest = new Backend.DataTable();
-                iTest = (Backend.DataTable)Backend.GeneralMethods.ByteArrayToObject(ConverterContent);
-                UIData = iTest;
+                UIData = (Backend.DataTable)Backend.GeneralMethods.ByteArrayToObject(ConverterContent);
 
                 if (UIData == null)
                 {
@@ -295,50 +291,50 @@ namespace Frontend
                     int buttonTop = 0;
                     grid_controllername.Children.Clear();
                     grid_controllername.Height = 200;
-                    System.Windows.Controls.Button button1 = new System.Windows.Controls.Button();
-                    button1.Content = "Show All";
-                    button1.Name = "txtProp";
-                    button1.Width = 200;
-                    button1.Height = 30;
-                    button1.FontSize = 14;
-                    button1.VerticalContentAlignment = VerticalAlignment.Top;
-                    button1.HorizontalContentAlignment = HorizontalAlignment.Center;
-                    Thickness buttonMargin = button1.Margin;
+                    System.Windows.Controls.Button button = new System.Windows.Controls.Button();
+                    button.Content = "Show All";
+                    button.Name = "txtProp";
+                    button.Width = 200;
+                    button.Height = 30;
+                    button.FontSize = 14;
+                    button.VerticalContentAlignment = VerticalAlignment.Top;
+                    button.HorizontalContentAlignment = HorizontalAlignment.Center;
+                    Thickness buttonMargin = button.Margin;
                     buttonMargin.Left = 10;
                     buttonMargin.Top = buttonTop;
                     buttonTop = buttonTop + 40;
-                    button1.Margin = buttonMargin;
-                    button1.VerticalAlignment = VerticalAlignment.Top;
-                    button1.HorizontalAlignment = HorizontalAlignment.Left;
-                    button1.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
-                    button1.Foreground = System.Windows.Media.Brushes.White;
-                    button1.Click += new System.Windows.RoutedEventHandler(ShowAll);
-                    grid_controllername.Children.Add(button1);
+                    button.Margin = buttonMargin;
+                    button.VerticalAlignment = VerticalAlignment.Top;
+                    button.HorizontalAlignment = HorizontalAlignment.Left;
+                    button.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
+                    button.Foreground = System.Windows.Media.Brushes.White;
+                    button.Click += new System.Windows.RoutedEventHandler(ShowAll);
+                    grid_controllername.Children.Add(button);
 
                     if (buttonTop > 200)
                     {
                         grid_controllername.Height = grid_controllername.Height + 40;
                     }
 
-                    button1 = new System.Windows.Controls.Button();
-                    button1.Content = "Only Standard Commands";
-                    button1.Name = "txtProp";
-                    button1.Width = 200;
-                    button1.Height = 30;
-                    button1.FontSize = 14;
-                    button1.VerticalContentAlignment = VerticalAlignment.Top;
-                    button1.HorizontalContentAlignment = HorizontalAlignment.Center;
-                    buttonMargin = button1.Margin;
+                    button = new System.Windows.Controls.Button();
+                    button.Content = "Only Standard Commands";
+                    button.Name = "txtProp";
+                    button.Width = 200;
+                    button.Height = 30;
+                    button.FontSize = 14;
+                    button.VerticalContentAlignment = VerticalAlignment.Top;
+                    button.HorizontalContentAlignment = HorizontalAlignment.Center;
+                    buttonMargin = button.Margin;
                     buttonMargin.Left = 10;
                     buttonMargin.Top = buttonTop;
                     buttonTop = buttonTop + 40;
-                    button1.Margin = buttonMargin;
-                    button1.VerticalAlignment = VerticalAlignment.Top;
-                    button1.HorizontalAlignment = HorizontalAlignment.Left;
-                    button1.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
-                    button1.Foreground = System.Windows.Media.Brushes.White;
-                    button1.Click += new System.Windows.RoutedEventHandler(ShowStandardCommands);
-                    grid_controllername.Children.Add(button1);
+                    button.Margin = buttonMargin;
+                    button.VerticalAlignment = VerticalAlignment.Top;
+                    button.HorizontalAlignment = HorizontalAlignment.Left;
+                    button.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
+                    button.Foreground = System.Windows.Media.Brushes.White;
+                    button.Click += new System.Windows.RoutedEventHandler(ShowStandardCommands);
+                    grid_controllername.Children.Add(button);
 
                     if (buttonTop > 200)
                     {
@@ -347,25 +343,25 @@ namespace Frontend
 
                     foreach (string controllerName in UIData.m_ListOfControllerNames)
                     {
-                        button1 = new System.Windows.Controls.Button();
-                        button1.Content = controllerName;
-                        button1.Name = "txtProp";
-                        button1.Width = 200;
-                        button1.Height = 30;
-                        button1.FontSize = 14;
-                        button1.VerticalContentAlignment = VerticalAlignment.Top;
-                        button1.HorizontalContentAlignment = HorizontalAlignment.Center;
-                        buttonMargin = button1.Margin;
+                        button = new System.Windows.Controls.Button();
+                        button.Content = controllerName;
+                        button.Name = "txtProp";
+                        button.Width = 200;
+                        button.Height = 30;
+                        button.FontSize = 14;
+                        button.VerticalContentAlignment = VerticalAlignment.Top;
+                        button.HorizontalContentAlignment = HorizontalAlignment.Center;
+                        buttonMargin = button.Margin;
                         buttonMargin.Left = 10;
                         buttonMargin.Top = buttonTop;
                         buttonTop = buttonTop + 40;
-                        button1.Margin = buttonMargin;
-                        button1.VerticalAlignment = VerticalAlignment.Top;
-                        button1.HorizontalAlignment = HorizontalAlignment.Left;
-                        button1.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
-                        button1.Foreground = System.Windows.Media.Brushes.White;
-                        button1.Click += new System.Windows.RoutedEventHandler(ShowOnlyController);
-                        grid_controllername.Children.Add(button1);
+                        button.Margin = buttonMargin;
+                        button.VerticalAlignment = VerticalAlignment.Top;
+                        button.HorizontalAlignment = HorizontalAlignment.Left;
+                        button.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
+                        button.Foreground = System.Windows.Media.Brushes.White;
+                        button.Click += new System.Windows.RoutedEventHandler(ShowOnlyController);
+                        grid_controllername.Children.Add(button);
 
                         if (buttonTop > 200)
                         {
@@ -374,25 +370,25 @@ namespace Frontend
                     }
 
 
-                    button1 = new System.Windows.Controls.Button();
-                    button1.Content = "Pretreatment";
-                    button1.Name = "txtProp";
-                    button1.Width = 200;
-                    button1.Height = 30;
-                    button1.FontSize = 14;
-                    button1.VerticalContentAlignment = VerticalAlignment.Top;
-                    button1.HorizontalContentAlignment = HorizontalAlignment.Center;
-                    buttonMargin = button1.Margin;
+                    button = new System.Windows.Controls.Button();
+                    button.Content = "Pretreatment";
+                    button.Name = "txtProp";
+                    button.Width = 200;
+                    button.Height = 30;
+                    button.FontSize = 14;
+                    button.VerticalContentAlignment = VerticalAlignment.Top;
+                    button.HorizontalContentAlignment = HorizontalAlignment.Center;
+                    buttonMargin = button.Margin;
                     buttonMargin.Left = 10;
                     buttonMargin.Top = buttonTop;
                     buttonTop = buttonTop + 40;
-                    button1.Margin = buttonMargin;
-                    button1.VerticalAlignment = VerticalAlignment.Top;
-                    button1.HorizontalAlignment = HorizontalAlignment.Left;
-                    button1.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
-                    button1.Foreground = System.Windows.Media.Brushes.White;
-                    button1.Click += new System.Windows.RoutedEventHandler(ShowPretreatmentCommands);
-                    grid_controllername.Children.Add(button1);
+                    button.Margin = buttonMargin;
+                    button.VerticalAlignment = VerticalAlignment.Top;
+                    button.HorizontalAlignment = HorizontalAlignment.Left;
+                    button.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 100, 135));
+                    button.Foreground = System.Windows.Media.Brushes.White;
+                    button.Click += new System.Windows.RoutedEventHandler(ShowPretreatmentCommands);
+                    grid_controllername.Children.Add(button);
 
                     if (buttonTop > 200)
                     {
@@ -420,13 +416,13 @@ namespace Frontend
             SearchSelectedController = controllerName;
 
             Event_LV.Items.Clear();
-            foreach (Backend.TclItem iItem in UIData.m_ListOfTclItems)
+            foreach (Backend.TclItem item in UIData.m_ListOfTclItems)
             {
-                if (iItem.m_ControllerType == controllerName)
+                if (item.m_ControllerType == controllerName)
                 {
                     ListViewItem lvi = new ListViewItem();
-                    lvi.DataContext = iItem;
-                    lvi.Content = iItem.m_TclEventName;
+                    lvi.DataContext = item;
+                    lvi.Content = item.m_TclEventName;
                     Event_LV.Items.Add(lvi);
                 }
             }
@@ -465,12 +461,12 @@ namespace Frontend
             SearchSelectedController = controllerName;
 
             Event_LV.Items.Clear();
-            foreach (Backend.TclItem iItem in UIData.m_ListOfTclItems)
+            foreach (Backend.TclItem item in UIData.m_ListOfTclItems)
             {
                 {
                     ListViewItem lvi = new ListViewItem();
-                    lvi.DataContext = iItem;
-                    lvi.Content = iItem.m_TclEventName;
+                    lvi.DataContext = item;
+                    lvi.Content = item.m_TclEventName;
                     Event_LV.Items.Add(lvi);
                 }
             }
@@ -507,13 +503,13 @@ namespace Frontend
             SearchSelectedController = controllerName;
 
             Event_LV.Items.Clear();
-            foreach (Backend.TclItem iItem in UIData.m_ListOfTclItems)
+            foreach (Backend.TclItem item in UIData.m_ListOfTclItems)
             {
-                if (iItem.m_ControllerType == "Standard Command")
+                if (item.m_ControllerType == "Standard Command")
                 {
                     ListViewItem lvi = new ListViewItem();
-                    lvi.DataContext = iItem;
-                    lvi.Content = iItem.m_TclEventName;
+                    lvi.DataContext = item;
+                    lvi.Content = item.m_TclEventName;
                     Event_LV.Items.Add(lvi);
                 }
             }
@@ -550,13 +546,13 @@ namespace Frontend
             SearchSelectedController = controllerName;
 
             Event_LV.Items.Clear();
-            foreach (Backend.TclItem iItem in UIData.m_ListOfTclItems)
+            foreach (Backend.TclItem item in UIData.m_ListOfTclItems)
             {
-                if (iItem.m_ControllerType == "Pretreatment")
+                if (item.m_ControllerType == "Pretreatment")
                 {
                     ListViewItem lvi = new ListViewItem();
-                    lvi.DataContext = iItem;
-                    lvi.Content = iItem.m_TclEventName;
+                    lvi.DataContext = item;
+                    lvi.Content = item.m_TclEventName;
                     Event_LV.Items.Add(lvi);
                 }
             }
@@ -586,8 +582,8 @@ namespace Frontend
         {
             if (DescriptionItem != null)
             {
-                Description wDescription = new Description(DescriptionItem);
-                wDescription.Show();
+                Description descriptionWindow = new Description(DescriptionItem);
+                descriptionWindow.Show();
             }
         }
 
