@@ -1141,7 +1141,7 @@ public static class ShellContextMenu
             if (IsPinVerb(verb))
             {
                 var pinResult = liveMenu is not null && selectedId >= idCmdFirst
-                    ? InvokeByOffset(liveMenu, owner, selectedId - idCmdFirst)
+                    ? InvokeByOffset(liveMenu, owner, liveOffset)
                     : InvokeByOffset(generated, owner, offset);
                 if (pinResult < 0)
                 {
@@ -1271,16 +1271,16 @@ public static class ShellContextMenu
             }
             foreach (var verbName in shell.GetSubKeyNames())
             {
-                using var verb = shell.OpenSubKey(verbName);
-                if (verb is null || verb.GetValue("LegacyDisable") is not null)
+                using var verbKey = shell.OpenSubKey(verbName);
+                if (verbKey is null || verbKey.GetValue("LegacyDisable") is not null)
                 {
                     continue;
                 }
-                if (NormalizeLabel(GetVerbLabel(verb)) != normalized)
+                if (NormalizeLabel(GetVerbLabel(verbKey)) != normalized)
                 {
                     continue;
                 }
-                using var commandKey = verb.OpenSubKey("command");
+                using var commandKey = verbKey.OpenSubKey("command");
                 var command = commandKey?.GetValue(null) as string;
                 if (!string.IsNullOrWhiteSpace(command) && TryStartStaticVerb(folder, command))
                 {
@@ -1397,7 +1397,7 @@ public static class ShellContextMenu
         out uint foundId)
     {
         var count = GetMenuItemCount(menu);
-        var firstMatchingId = 0u;
+        var ordinalMatchId = 0u;
         var matchingOrdinal = 0;
         var hasMatchingOrdinal = false;
         for (var index = 0; index < count; index++)
@@ -1423,7 +1423,7 @@ public static class ShellContextMenu
 
                 if (!hasMatchingOrdinal && matchingOrdinal == liveOrdinal)
                 {
-                    firstMatchingId = info.wID;
+                    ordinalMatchId = info.wID;
                     hasMatchingOrdinal = true;
                 }
                 matchingOrdinal++;
@@ -1438,7 +1438,7 @@ public static class ShellContextMenu
 
         if (hasMatchingOrdinal)
         {
-            foundId = firstMatchingId;
+            foundId = ordinalMatchId;
             return true;
         }
 
@@ -1522,8 +1522,7 @@ public static class ShellContextMenu
             var count = GetMenuItemCount(menu);
             for (var index = 0; index < count; index++)
             {
-                var verb = VerbFromLabel(GetItemText(menu, index));
-                if (verb == "paste")
+                if (VerbFromLabel(GetItemText(menu, index)) == "paste")
                 {
                     normalEnabled = true;
                     EnableItem(menu, index);
