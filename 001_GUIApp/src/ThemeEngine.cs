@@ -74,7 +74,7 @@ namespace GUI_App
             }
         }
 
-        // ---- Dark theme (matches the current app theme + requested hover colors) ----
+        // ---- Dark theme (matches the current app theme) ----
         private static readonly Dictionary<string, WpfColor> _darkColors = new()
         {
             ["WindowBackground"] = WpfColor.FromRgb(0x2B, 0x2B, 0x2B),
