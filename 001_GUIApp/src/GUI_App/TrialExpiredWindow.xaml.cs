@@ -31,8 +31,7 @@ public partial class TrialExpiredWindow : Window
             {
                 if (resources.Contains(key))
                 {
-                    var color = resources[key];
-                    this.Resources[key] = color;
+                    this.Resources[key] = resources[key];
                 }
             }
         }

@@ -30,9 +30,9 @@ namespace GUI_App
             _isCut = isCut;
             _options = options;
 
-            var items = sources.Count == 1 ? "1 item" : $"{sources.Count:N0} items";
+            var itemsText = sources.Count == 1 ? "1 item" : $"{sources.Count:N0} items";
             Title = isCut ? "Moving" : "Copying";
-            TitleTextBlock.Text = $"{Title} {items} to '{Path.GetFileName(Path.TrimEndingDirectorySeparator(destination))}'";
+            TitleTextBlock.Text = $"{Title} {itemsText} to '{Path.GetFileName(Path.TrimEndingDirectorySeparator(destination))}'";
         }
 
         /// <summary>Raised once the operation has finished without error or cancel.</summary>
