@@ -256,7 +256,7 @@ namespace Frontend
 
             if (File.Exists(getAppDir + "\\Data\\LibraryData_v" + fileVersion + ".ngh") == true)
             {
-                byte[] ConverterData1;
+                byte[] EncryptedContent;
 
                 if (eVhandler == 0)
                 {
@@ -264,8 +264,8 @@ namespace Frontend
                 }
                 else
                 {
-                    ConverterData1 = File.ReadAllBytes(getAppDir + "\\Data\\LibraryData_v" + fileVersion + ".ngh");
-                    Backend.GeneralMethods.DecryptData(ConverterData1, ref ConverterContent, tb3str, tb4str);
+                    EncryptedContent = File.ReadAllBytes(getAppDir + "\\Data\\LibraryData_v" + fileVersion + ".ngh");
+                    Backend.GeneralMethods.DecryptData(EncryptedContent, ref ConverterContent, tb3str, tb4str);
 
                 }
 
