@@ -457,18 +457,15 @@ namespace Frontend
             }
 
             var clickedButton = (Button)sender;
-            string controllerName = clickedButton.Content.ToString();
-            SearchSelectedController = controllerName;
+            SearchSelectedController = clickedButton.Content.ToString();
 
             Event_LV.Items.Clear();
             foreach (Backend.TclItem item in UIData.m_ListOfTclItems)
             {
-                {
-                    ListViewItem lvi = new ListViewItem();
-                    lvi.DataContext = item;
-                    lvi.Content = item.m_TclEventName;
-                    Event_LV.Items.Add(lvi);
-                }
+                ListViewItem lvi = new ListViewItem();
+                lvi.DataContext = item;
+                lvi.Content = item.m_TclEventName;
+                Event_LV.Items.Add(lvi);
             }
             clickedButton.Background = System.Windows.Media.Brushes.LightSeaGreen;
             Event_LV.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription("Content", ListSortDirection.Ascending));
@@ -499,8 +496,7 @@ namespace Frontend
             }
 
             var clickedButton = (Button)sender;
-            string controllerName = clickedButton.Content.ToString();
-            SearchSelectedController = controllerName;
+            SearchSelectedController = clickedButton.Content.ToString();
 
             Event_LV.Items.Clear();
             foreach (Backend.TclItem item in UIData.m_ListOfTclItems)
@@ -542,8 +538,7 @@ namespace Frontend
             }
 
             var clickedButton = (Button)sender;
-            string controllerName = clickedButton.Content.ToString();
-            SearchSelectedController = controllerName;
+            SearchSelectedController = clickedButton.Content.ToString();
 
             Event_LV.Items.Clear();
             foreach (Backend.TclItem item in UIData.m_ListOfTclItems)
