@@ -509,9 +509,9 @@ public static class ShellContextMenu
             popup = CreatePopupMenu();
             for (var index = 0; index < menus.Count; index++)
             {
-                var idFirst = (uint)(IdFirst + index * IdRangeSize);
+                var idCmdFirst = (uint)(IdFirst + index * IdRangeSize);
                 var before = GetMenuItemCount(popup);
-                Check(menus[index].QueryContextMenu(popup, 0, idFirst, idFirst + IdRangeSize - 1, CmfCanRename));
+                Check(menus[index].QueryContextMenu(popup, 0, idCmdFirst, idCmdFirst + IdRangeSize - 1, CmfCanRename));
                 var added = GetMenuItemCount(popup) - before;
                 // Populate only this menu's newly added submenus. Populating submenus created by
                 // an earlier source can call back into that source's IContextMenu3 while we are
