@@ -952,8 +952,7 @@ public partial class CommandPermissionsView : UserControl
                              "Choose who may use it and where, then edit the missions, scores and times below.";
         }
 
-        var isPublic = _isPublic.TryGetValue(_currentCommand, out var pub) && pub;
-        EveryoneCheckBox.IsChecked = isPublic;
+        EveryoneCheckBox.IsChecked = _isPublic.TryGetValue(_currentCommand, out var pub) && pub;
         UpdateWhoPanelState();
 
         UserIdsTextBox.Text = _allowedUsers.TryGetValue(_currentCommand, out var users) ? users : "";

@@ -550,8 +550,7 @@ namespace GUI_App
 				case Key.Delete:
 					if (!typing)
 					{
-						var selected = GetSelectedFileItems();
-						_ = DeleteItemsAsync(selected, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
+						_ = DeleteItemsAsync(GetSelectedFileItems(), Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
 						e.Handled = true;
 					}
 

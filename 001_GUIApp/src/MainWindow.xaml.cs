@@ -343,15 +343,13 @@ public partial class MainWindow
             ? "'" + DisplayName(sources[0]) + "'"
             : $"{sources.Count:N0} items";
 
-        var answer = ThemedMessageBox.Show(
+        return ThemedMessageBox.Show(
             this,
             $"{action} {items} into '{DisplayName(destination)}'?",
             title,
             MessageBoxButton.YesNo,
             MessageBoxImage.Question,
-            MessageBoxResult.Yes);
-
-        return answer == MessageBoxResult.Yes;
+            MessageBoxResult.Yes) == MessageBoxResult.Yes;
     }
 
     private static string DisplayName(string path)
@@ -795,8 +793,7 @@ public partial class MainWindow
         {
             return new ShellMenuExtra("Pin to Quick access", () =>
             {
-                var outcome = _navigationViewModel.PinQuickAccess(path);
-                if (outcome == QuickAccessPinOutcome.Pinned)
+                if (_navigationViewModel.PinQuickAccess(path) == QuickAccessPinOutcome.Pinned)
                     StatusLabel.Text = $"Pinned '{DisplayName(path)}' to Quick access";
             }, true, false, placement);
         }

@@ -222,9 +222,7 @@ namespace GUI_App
         static List<WindowLaunchPlan> BuildRestoredPlans()
         {
             var plans = new List<WindowLaunchPlan>();
-            var saved = WindowSessionStore.Load();
-
-            foreach (var session in saved)
+            foreach (var session in WindowSessionStore.Load())
             {
                 if (session == null) continue;
                 var savedTabs = session.Tabs ?? new List<SavedTabSession>();

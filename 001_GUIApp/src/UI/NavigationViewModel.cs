@@ -509,8 +509,7 @@ public sealed class NavigationViewModel
         {
             try
             {
-                string path = drive.RootDirectory.FullName;
-                NavigationNode node = new(DriveInfoFormatter.GetDisplayName(drive), path, false, true)
+                NavigationNode node = new(DriveInfoFormatter.GetDisplayName(drive), drive.RootDirectory.FullName, false, true)
                 {
                     FreeSpaceText = DriveInfoFormatter.GetFreeSpaceText(drive),
                     UsedPercent = DriveInfoFormatter.GetUsedPercent(drive)

@@ -84,15 +84,14 @@ namespace GUI_App
                 }
                 else
                 {
-                    var text = new TextBlock
+                    MessagePanel.Children.Add(new TextBlock
                     {
                         Text = trimmed,
                         FontSize = 13,
                         Foreground = textBrush,
                         TextWrapping = TextWrapping.Wrap,
                         Margin = new Thickness(0, 2, 0, 2)
-                    };
-                    MessagePanel.Children.Add(text);
+                    });
                 }
             }
         }
