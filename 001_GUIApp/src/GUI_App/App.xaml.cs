@@ -168,18 +168,17 @@ namespace GUI_App
         public static void Save(IReadOnlyList<SavedWindowSession> windows)
         {
             var result = new List<SavedWindowSession>();
-            Func<SavedTabSession, bool> isKept = tab => !string.IsNullOrWhiteSpace(tab.Path);
             foreach (var window in windows)
             {
                 var tabs = window.Tabs
-                                 .Where(isKept)
+                                 .Where(tab => !string.IsNullOrWhiteSpace(tab.Path))
                                  .Take(MaxTabsPerWindow)
                                  .ToList();
                 if (tabs.Count == 0) continue;
                 result.Add(new SavedWindowSession
                 {
                     Tabs = tabs,
-                    ActiveTab = Math.Clamp(window.Tabs.Take(window.ActiveTab).Count(isKept), 0, tabs.Count - 1)
+                    ActiveTab = Math.Clamp(window.ActiveTab, 0, tabs.Count - 1)
                 });
                 if (result.Count >= MaxWindows) break;
             }
