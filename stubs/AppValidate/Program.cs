@@ -14,9 +14,10 @@ if (!args.Contains("--service") || string.IsNullOrEmpty(app))
     return 2;
 }
 
+string name = "AppValidate_" + app;
+var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
 while (true)
 {
-    using var pipe = new NamedPipeServerStream("AppValidate_" + app, PipeDirection.InOut);
     pipe.WaitForConnection();
 
     var request = JObject.Load(new JsonTextReader(new StreamReader(pipe, leaveOpen: true)));
@@ -33,5 +34,12 @@ while (true)
     if (OperatingSystem.IsWindows())
         pipe.WaitForPipeDrain();
     if (command == "shutdown")
+    {
+        pipe.Dispose();
         return 0;
+    }
+    // Open the next instance before closing this one, so the name keeps listening between requests.
+    var next = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+    pipe.Dispose();
+    pipe = next;
 }
